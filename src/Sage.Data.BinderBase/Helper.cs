@@ -198,7 +198,7 @@ namespace Sage.Data
 					if(TSDbConnection != null)
 						TSDbConnection.Close();
 
-					TSDbConnection = (IDbConnection)new _tls.tsDbConnection();
+					TSDbConnection = new _tls.tsDbConnection();
 					TSDbConnection.ConnectionString = string.Format("devid={4};dbq={0};Provider={1};uid={2};pwd={3};", databaseLocation, connectionType, userId, password, "{DEVELOPER-ID-PLACEHOLDER}");
 					TSDbConnection.Open();
 					break;
@@ -273,8 +273,7 @@ namespace Sage.Data
 			IDataReader reader = cmd.ExecuteReader();
 			while (reader.Read()) 
 			{
-				string name = reader.GetString (0);
-				list.Add (name);
+				list.Add (reader.GetString (0));
 			}
 
 			reader.Close();
@@ -504,9 +503,7 @@ namespace Sage.Data
 			command.CommandText = queryText;
 			command.CommandType = CommandType.Text;
 			IDataReader reader = command.ExecuteReader(CommandBehavior.KeyInfo);
-			DataTable t = reader.GetSchemaTable();
-
-			return t;
+			return reader.GetSchemaTable();
 		}
 		/// <summary>
 		/// Numerics the component.
