@@ -25,12 +25,12 @@ namespace Sage.Data
 		public BinderBase(bool displaywarning)
 		{
 			if(displaywarning)
-				System.Windows.Forms.MessageBox.Show("STOP!  Don't use this Control or Grid Binder until you go to your references and ensure the COPY LOCAL flag is set to FALSE for ALL of them.\n To turn this message off, either\n1) Remove this control from your project (which you can do when you are done using it).\n2) Pass false to the constructor in the InitializeComponent() code.","Binder controls must have proper references",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);;
+				System.Windows.Forms.MessageBox.Show("STOP!  Don't use this Control or Grid Binder until you go to your references and ensure the COPY LOCAL flag is set to FALSE for ALL of them.\n To turn this message off, either\n1) Remove this control from your project (which you can do when you are done using it).\n2) Pass false to the constructor in the InitializeComponent() code.","Binder controls must have proper references",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);
 			InitializeComponent();
 		}
 		public BinderBase()
 		{
-			System.Windows.Forms.MessageBox.Show("STOP!  Don't use this Control or Grid Binder until you go to your references and ensure the COPY LOCAL flag is set to FALSE for ALL of them.\n To turn this message off, either\n1) Remove this control from your project (which you can do when you are done using it).\n2) Pass false to the constructor in the InitializeComponent() code.","Binder controls must have proper references",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);;
+			System.Windows.Forms.MessageBox.Show("STOP!  Don't use this Control or Grid Binder until you go to your references and ensure the COPY LOCAL flag is set to FALSE for ALL of them.\n To turn this message off, either\n1) Remove this control from your project (which you can do when you are done using it).\n2) Pass false to the constructor in the InitializeComponent() code.","Binder controls must have proper references",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Warning);
 			InitializeComponent();
 		}
 
